@@ -117,10 +117,8 @@ namespace OnPrem.BLL.Tests
         [Fact]
         public void ErrorsComeBackAsTheirText()
         {
-            var translations = "&Translations=" + Translations("name", "de-DE", "Titel");
-
-            Assert.StartsWith("System.FormatException", Get("operation=addfieldtranslations&FieldId=title" + translations));
-            Assert.StartsWith("System.ArgumentException", Get("operation=addfieldtranslations&FieldId=" + Guid.NewGuid() + translations));
+            Assert.StartsWith("System.FormatException", Get("operation=addfieldtranslations&FieldId=title"));
+            Assert.StartsWith("System.ArgumentException", Get("operation=addfieldtranslations&FieldId=" + Guid.NewGuid()));
             Assert.StartsWith("\"System.ArgumentException", Get("operation=createcontenttype&Id=0x01zz&Name=Invoice"));
         }
     }

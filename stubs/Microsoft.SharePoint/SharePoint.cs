@@ -65,6 +65,15 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get; } = new SPFieldCollection();
         public SPContentTypeCollection ContentTypes { get; } = new SPContentTypeCollection();
 
+        // The caller's rights on this web: a site owner's by default; a test may lower them.
+        public SPBasePermissions EffectiveBasePermissions { get; set; } = SPBasePermissions.FullMask;
+
+        public void CheckPermissions(SPBasePermissions permissions)
+        {
+            if ((EffectiveBasePermissions & permissions) != permissions)
+                throw new UnauthorizedAccessException("Access denied.");
+        }
+
         public void Update()
         {
         }
@@ -72,6 +81,14 @@ namespace Microsoft.SharePoint
         public void Dispose()
         {
         }
+    }
+
+    [Flags]
+    public enum SPBasePermissions : ulong
+    {
+        EmptyMask = 0,
+        ManageLists = 0x800,
+        FullMask = 0x7FFFFFFFFFFFFFFF
     }
 
     public class SPFieldCollection

@@ -63,6 +63,13 @@ namespace OnPrem.BLL.Tests
 
         private static string Get(string query) => Call("GET", query).Body.ToString();
 
+        private static string GetWithoutRights(string query)
+        {
+            SPContext.Current.Web.EffectiveBasePermissions = SPBasePermissions.EmptyMask;
+            try { return Get(query); }
+            finally { SPContext.Current.Web.EffectiveBasePermissions = SPBasePermissions.FullMask; }
+        }
+
         private static string Translations(string target, string culture, string value) =>
             Uri.EscapeDataString("[{\"Target\":\"" + target + "\",\"Translations\":[{\"Key\":\"" + culture + "\",\"Value\":\"" + value + "\"}]}]");
 
@@ -85,7 +92,8 @@ namespace OnPrem.BLL.Tests
         public void CreateContentTypeAppliesEachTranslation()
         {
             var translations = Uri.EscapeDataString("[{\"Target\":\"Name\",\"Translations\":["
-                + "{\"Key\":\"fr-FR\",\"Value\":\"Facture\"},{\"Key\":\"en-US\",\"Value\":\"Bill\"}]}]");
+                + "{\"Key\":\"fr-FR\",\"Value\":\"Facture\"},{\"Key\":\"en-US\",\"Value\":\"Bill\"}]},"
+                + "{\"Target\":\"Group\",\"Translations\":[{\"Key\":\"en-US\",\"Value\":\"Other\"}]}]");
             var body = Get("operation=createcontenttype&Id=0x0100A1&Name=Invoice&Group=Finance&Description=Sent&Translations=" + translations);
 
             Assert.Equal("\"0x0100A1\"", body);
@@ -93,6 +101,9 @@ namespace OnPrem.BLL.Tests
             Assert.Equal("Finance", contentType.Group);
             Assert.Equal("Sent", contentType.Description);
             Assert.Equal("Facture", contentType.NameResource.GetValueForUICulture(new CultureInfo("fr-FR")));
+
+            Assert.StartsWith("\"System.UnauthorizedAccessException", GetWithoutRights("operation=createcontenttype&Id=0x0100A2&Name=Receipt"));
+            Assert.Null(SPContext.Current.Web.ContentTypes["Receipt"]);
         }
 
         [Fact]
@@ -103,6 +114,10 @@ namespace OnPrem.BLL.Tests
             Assert.Equal("true", body);
             var field = SPContext.Current.Web.Fields[new Guid(TitleFieldId)];
             Assert.Equal("Titel", field.TitleResource.GetValueForUICulture(new CultureInfo("de-DE")));
+
+            body = GetWithoutRights("operation=addfieldtranslations&FieldId=" + TitleFieldId + "&Translations=" + Translations("name", "it-IT", "Titolo"));
+            Assert.StartsWith("System.UnauthorizedAccessException", body);
+            Assert.Null(field.TitleResource.GetValueForUICulture(new CultureInfo("it-IT")));
         }
 
         [Fact]

@@ -63,6 +63,7 @@ namespace OnPrem.BLL.Layouts.OnPrem.BLL
 
                 var translations = translationsAsJson.Deserialize<Translation[]>();
 
+                SPContext.Current.Web.CheckPermissions(SPBasePermissions.ManageLists);
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
                     using (var site = new SPSite(SPContext.Current.Web.Site.ID))
@@ -107,7 +108,7 @@ namespace OnPrem.BLL.Layouts.OnPrem.BLL
                 ((SPUserResource)(prop.GetValue(obj)))
                     .SetValueForUICulture(System.Globalization.CultureInfo.GetCultureInfo(culture),
                         value);
-            if (LocaleId2Culture[web.Language].Equals(culture, StringComparison.CurrentCultureIgnoreCase))
+            if (prop != null && LocaleId2Culture[web.Language].Equals(culture, StringComparison.CurrentCultureIgnoreCase))
                 obj.GetType().GetProperty(fieldName).SetValue(obj, value);
             return value;
         }
@@ -125,6 +126,7 @@ namespace OnPrem.BLL.Layouts.OnPrem.BLL
                 var sName = GetFromQuerystring("Name");
                 var sTranslations = GetFromQuerystring("Translations");
 
+                SPContext.Current.Web.CheckPermissions(SPBasePermissions.ManageLists);
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
                     using (var site = new SPSite(SPContext.Current.Web.Site.ID))
@@ -218,7 +220,7 @@ namespace OnPrem.BLL.Layouts.OnPrem.BLL
             { 1071U,"mk-MK"},
             { 1081U,"hi-in"},
             { 1086U,"ms-my"},
-            { 1087U,"kk-kh"},
+            { 1087U,"kk-kz"},
             { 1106U,"cy-GB"},
             { 1110U,"gl-es"},
             { 1164U,"prs-af"},

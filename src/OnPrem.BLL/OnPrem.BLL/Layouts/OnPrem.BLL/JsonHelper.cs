@@ -9,36 +9,36 @@ namespace OnPrem.BLL.Layouts.OnPrem.BLL
     {
         public static string Serialize(object objectToSerialize, Type objectToSerializeType)
         {
-            var javascriptSerializer = new DataContractJsonSerializer(objectToSerializeType);
+            var serializer = new DataContractJsonSerializer(objectToSerializeType);
             using (var stream = new MemoryStream())
             {
-                javascriptSerializer.WriteObject(stream, objectToSerialize);
+                serializer.WriteObject(stream, objectToSerialize);
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
         public static string Serialize<T>(this T value) where T : class
         {
-            var javascriptSerializer = new DataContractJsonSerializer(typeof (T));
+            var serializer = new DataContractJsonSerializer(typeof (T));
             using (var stream = new MemoryStream())
             {
-                javascriptSerializer.WriteObject(stream, value);
+                serializer.WriteObject(stream, value);
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
         public static T Deserialize<T>(this Stream stream) where T : class
         {
-            var javascriptSerializer = new DataContractJsonSerializer(typeof (T));
-            return (T)javascriptSerializer.ReadObject(stream);
+            var serializer = new DataContractJsonSerializer(typeof (T));
+            return (T)serializer.ReadObject(stream);
         }
 
         public static T Deserialize<T>(this string str) where T : class
         {
             if (string.IsNullOrEmpty(str)) return default(T);
-            var javascriptSerializer = new DataContractJsonSerializer(typeof (T));
+            var serializer = new DataContractJsonSerializer(typeof (T));
             using (var stream = new MemoryStream(Encoding.Unicode.GetBytes(str)))
-                return (T)javascriptSerializer.ReadObject(stream);
+                return (T)serializer.ReadObject(stream);
         }
     }
 }

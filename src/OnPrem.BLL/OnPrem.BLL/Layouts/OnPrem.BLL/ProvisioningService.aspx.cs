@@ -5,7 +5,7 @@ using Microsoft.SharePoint;
 
 namespace OnPrem.BLL.Layouts.OnPrem.BLL
 {
-    using WebConf = Dictionary<uint, string>;
+    using CultureByLocaleId = Dictionary<uint, string>;
 
     public class ProvisioningService : Microsoft.SharePoint.WebControls.LayoutsPageBase
     {
@@ -179,7 +179,7 @@ namespace OnPrem.BLL.Layouts.OnPrem.BLL
             return string.IsNullOrEmpty(sRes) ? "" : sRes;
         }
 
-        private static WebConf LocaleId2Culture = new WebConf
+        private static CultureByLocaleId LocaleId2Culture = new CultureByLocaleId
         {
             {1025U,"ar-sa"},
             { 1026U,"bg-bg"},
